@@ -97,7 +97,13 @@ namespace AutoMate.Triggers.SPEventClient
             }
             catch(Exception e)
             {
-                EventLog.WriteEntry(SOURCE, $"SharePoint trigger {id} failed : {e.Message}");
+                try
+                {
+                    EventLog.WriteEntry(SOURCE, $"SharePoint trigger {id} failed : {e.Message}");
+                }
+                catch
+                {
+                }
                 return 2;
             }
 

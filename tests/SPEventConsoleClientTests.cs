@@ -18,7 +18,7 @@ namespace AutoMate.Triggers.SPEventClient.Tests
     public class SPEventConsoleClientTests
     {
         private readonly string site = "http://127.0.0.1:8091/" + Guid.NewGuid().ToString("N");
-        private readonly string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
         static SPEventConsoleClientTests()
         {
@@ -112,6 +112,8 @@ namespace AutoMate.Triggers.SPEventClient.Tests
             Assert.Empty(Rows("Orders"));
             Assert.Contains("trigger T1 failed : Unknown event NoSuchEvent.", EventLog());
             Assert.Contains("trigger T2 failed : The remote server returned an error: (404) Not Found.", EventLog());
+            log = GetType().Assembly.Location;
+            Assert.Equal(2, Run().Code);
         }
     }
 }
